@@ -21,7 +21,7 @@ public interface IProcessProbe
     /// <paramref name="primaryExePath"/>. Used to refuse swaps while the game or
     /// a helper is still active in the install.
     /// </summary>
-    bool IsAnythingRunningUnder(string directory, string primaryExePath);
+    bool IsAnythingRunningUnder(string directory, string? primaryExePath);
 
     /// <summary>
     /// Resolves when the given process has exited (or immediately if it's already gone).

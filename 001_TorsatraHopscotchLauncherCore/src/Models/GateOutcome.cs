@@ -1,5 +1,3 @@
-using Torsatra.Hopscotch.Launcher.Core.Enums;
-
 namespace Torsatra.Hopscotch.Launcher.Core.Models;
 
 /// <summary>

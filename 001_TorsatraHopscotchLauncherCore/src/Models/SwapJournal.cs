@@ -32,3 +32,22 @@ internal enum SwapStep
     AfterCleanupJournal,
     AfterCleanupCompleted,
 }
+
+/// <summary>
+/// The persisted record of one swap: which build goes in, where the stage directories are, and the
+/// last phase that was started. Written to <c>.hopscotch/swap.journal.json</c> before each phase.
+/// </summary>
+public sealed class SwapJournal
+{
+    public Guid SwapId { get; set; }
+    public DateTimeOffset StartedUtc { get; set; }
+    public SwapPhase Phase { get; set; }
+    public string? InstallRoot { get; set; }
+    public string? CurrentPath { get; set; }
+    public string? StagingPath { get; set; }
+    public string? BackupPath { get; set; }
+    public string? ToVersion { get; set; }
+    public string? NewGameExeRelativePath { get; set; }
+    /// <summary>The downloaded archive the staged build came from; deleted after the swap unless kept.</summary>
+    public string? SourceZipPath { get; set; }
+}

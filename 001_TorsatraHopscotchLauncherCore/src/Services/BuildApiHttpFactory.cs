@@ -8,6 +8,14 @@ namespace Torsatra.Hopscotch.Launcher.Core.Services;
 public static class BuildApiHttpFactory
 {
     /// <summary>
+    /// The Build API's base address: <c>HOPSCOTCH_BUILD_API_URL</c> when it is set, else production.
+    /// It always ends with a slash, so relative paths such as "build?..." keep the "v1" segment.
+    /// </summary>
+    public static Uri ApiBase { get; } = new(
+        (Environment.GetEnvironmentVariable("HOPSCOTCH_BUILD_API_URL") is { Length: > 0 } url ? url : "https://norrenor.com/api/v1/")
+        .TrimEnd('/') + "/");
+
+    /// <summary>
     /// Builds the baseline <see cref="HttpClient"/> for Build API calls.
     /// The caller owns the returned client; the handler is created here so it is not double-wrapped.
     /// </summary>

@@ -41,7 +41,7 @@ public sealed class BuildApiReleaseSource : IReleaseSource
     /// The trailing slash keeps "v1" in resolved URIs. Without it, the relative "build?..." would
     /// replace the last segment.
     /// </summary>
-    private static readonly Uri ApiBase = new("https://norrenor.com/api/v1/");
+    private static readonly Uri ApiBase = BuildApiHttpFactory.ApiBase;
 
     /// <summary>
     /// Case-insensitive binding lets BuildInfo properties match the server's JSON regardless of

@@ -61,7 +61,7 @@ public sealed class ProcessProbe : IProcessProbe
         }
     }
 
-    public bool IsAnythingRunningUnder(string directory, string primaryExePath)
+    public bool IsAnythingRunningUnder(string directory, string? primaryExePath)
     {
         // A blank or missing directory counts as nothing running.
         if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory))
@@ -160,7 +160,7 @@ public sealed class ProcessProbe : IProcessProbe
         return false;
     }
 
-    private bool AnyExecutableLocked(string directory, string primaryExePath)
+    private bool AnyExecutableLocked(string directory, string? primaryExePath)
     {
         foreach (string path in ExecutablesToProbe(directory, primaryExePath))
         {
@@ -178,7 +178,7 @@ public sealed class ProcessProbe : IProcessProbe
     /// The primary executable is checked first because it is the one a player would actually run,
     /// then every executable at the top of the install directory.
     /// </summary>
-    private static IEnumerable<string> ExecutablesToProbe(string directory, string primaryExePath)
+    private static IEnumerable<string> ExecutablesToProbe(string directory, string? primaryExePath)
     {
         // The primary path is not required to lie inside the directory. When it does, the listing
         // below yields it again and it is probed twice.
