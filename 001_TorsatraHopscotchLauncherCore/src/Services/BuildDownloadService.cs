@@ -103,7 +103,7 @@ public sealed class BuildDownloadService : IDownloadService
         var buffer = new byte[1 << 16];
         var stopwatch = Stopwatch.StartNew();
         long startedAt = done;
-        var lastReport = TimeSpan.MinValue;
+        var lastReport = TimeSpan.FromMilliseconds(-100);
         int read;
         while ((read = await input.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
         {
