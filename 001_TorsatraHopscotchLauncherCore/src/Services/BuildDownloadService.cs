@@ -103,7 +103,8 @@ public sealed class BuildDownloadService : IDownloadService
         var buffer = new byte[1 << 16];
         var stopwatch = Stopwatch.StartNew();
         long startedAt = done;
-        var lastReport = TimeSpan.MinValue;
+        // Negative, so the first chunk is reported at once (MinValue would overflow the subtraction below).
+        var lastReport = TimeSpan.FromSeconds(-1);
         int read;
         while ((read = await input.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
         {
