@@ -127,7 +127,7 @@ namespace Torsatra.Hopscotch.Launcher.Mac.Composition
                     currentVersion: MacLauncherInfo.Version,
                     updateDirectory: MacPaths.UpdateDirectory,
                     markerPath: MacPaths.SelfUpdateMarkerPath,
-                    isGameRunning: () => probe.IsAnythingRunningUnder(gameDirectory, processName: null),
+                    isGameRunning: () => probe.IsAnythingRunningUnder(gameDirectory, primaryExePath: null),
                     profile: SelfUpdateProfile.MacOS);
             });
 

@@ -32,9 +32,9 @@ public partial class MainViewModel : ObservableObject
     private CancellationTokenSource? _operationCts;
     private DispatcherTimer? _backgroundTimer;
     /// <summary>
-    /// Starting in Checking keeps the primary action disabled until the first evaluation lands.
+    /// Starting in Busy keeps the primary action disabled until the first evaluation lands.
     /// </summary>
-    private LauncherAction _action = LauncherAction.Checking;
+    private LauncherAction _action = LauncherAction.Busy;
     private EvaluateOutcome? _lastAppliedOutcome;
     private int _refreshesInFlight;
     private int _refreshVersion;
@@ -151,9 +151,9 @@ public partial class MainViewModel : ObservableObject
         try
         {
             if (reconnect)
-                await _account.ReconnectAsync();
+                await _account.ReconnectAsync(CancellationToken.None);
             else
-                await _account.EnsureSignedInAsync();
+                await _account.EnsureSignedInAsync(CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -231,7 +231,7 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var outcome = await _orchestrator.EvaluateAsync();
+            var outcome = await _orchestrator.EvaluateAsync(CancellationToken.None);
 
             // Also dropped if an install/play action or a game session began while the evaluation
             // was awaited.
@@ -271,7 +271,7 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var outcome = await _orchestrator.EvaluateAsync();
+            var outcome = await _orchestrator.EvaluateAsync(CancellationToken.None);
             ApplyOutcome(outcome, preserveStatus);
         }
         catch (Exception ex)
@@ -282,7 +282,7 @@ public partial class MainViewModel : ObservableObject
             IsActionEnabled = true;
             // PrimaryActionAsync sends every action except Play to InstallOrUpdateAsync, so RETRY
             // runs that path.
-            _action = LauncherAction.NotInstalled;
+            _action = LauncherAction.Install;
             // Cleared so the next quiet check's result can't compare equal and is always applied.
             _lastAppliedOutcome = null;
         }
@@ -324,20 +324,20 @@ public partial class MainViewModel : ObservableObject
             _requiredUpdateNoticeShown = false;
         }
 
-        // The default arm also covers Checking; the button is disabled for that state below.
+        // The default arm also covers Busy; the button is disabled for that state below.
         ActionButtonText = _action switch
         {
-            LauncherAction.NotInstalled => "INSTALL",
-            LauncherAction.UpdateAvailable => "UPDATE",
+            LauncherAction.Install => "INSTALL",
+            LauncherAction.Update => "UPDATE",
             LauncherAction.Play => "PLAY",
             LauncherAction.Repair => "REPAIR",
-            LauncherAction.InterruptedDownload => "RESUME",
-            LauncherAction.InterruptedInstall => "RESUME",
-            LauncherAction.Unavailable => "UNAVAILABLE",
+            LauncherAction.ResumeDownload => "RESUME",
+            LauncherAction.ResumeInstall => "RESUME",
+            LauncherAction.Error => "UNAVAILABLE",
             _ => "PLAY",
         };
 
-        if (_action == LauncherAction.Unavailable)
+        if (_action == LauncherAction.Error)
             IsStatusError = true;
 
         if (!preserveStatus && outcome.RequiresTesterKey)
@@ -354,9 +354,9 @@ public partial class MainViewModel : ObservableObject
 
         VersionText = BuildVersionText();
 
-        // Checking and Unavailable are the only states that leave the primary action disabled.
-        IsActionEnabled = _action != LauncherAction.Checking &&
-                          _action != LauncherAction.Unavailable;
+        // Busy and Error are the only states that leave the primary action disabled.
+        IsActionEnabled = _action != LauncherAction.Busy &&
+                          _action != LauncherAction.Error;
     }
 
     [RelayCommand]
@@ -378,11 +378,11 @@ public partial class MainViewModel : ObservableObject
 
     private static string DescribeAction(LauncherAction action) => action switch
     {
-        LauncherAction.NotInstalled => "Not installed yet.",
-        LauncherAction.UpdateAvailable => "An update is available.",
+        LauncherAction.Install => "Not installed yet.",
+        LauncherAction.Update => "An update is available.",
         LauncherAction.Repair => "Some files need repairing.",
-        LauncherAction.InterruptedDownload => "A download was interrupted.",
-        LauncherAction.InterruptedInstall => "An install was interrupted.",
+        LauncherAction.ResumeDownload => "A download was interrupted.",
+        LauncherAction.ResumeInstall => "An install was interrupted.",
         _ => "Up to date.",
     };
 
@@ -422,7 +422,7 @@ public partial class MainViewModel : ObservableObject
         {
             var outcome = await _orchestrator.InstallOrUpdateAsync(progress, _operationCts.Token);
             StatusText = outcome.Message;
-            IsStatusError = outcome.Kind != InstallOutcomeKind.Success;
+            IsStatusError = outcome.Kind != InstallOutcomeKind.Completed;
             // Only a failure keeps its message through the refresh that follows; success and
             // cancel are re-rendered.
             keepStatus = IsStatusError;
@@ -462,14 +462,14 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var outcome = await _orchestrator.PlayAsync();
+            var outcome = await _orchestrator.PlayAsync(CancellationToken.None);
             StatusText = outcome.Message;
-            IsStatusError = outcome.Kind != LaunchOutcomeKind.Success;
+            IsStatusError = outcome.Kind != LaunchOutcomeKind.Launched;
             _logger.Info($"Launch outcome: {outcome.Kind} - {outcome.Message}");
 
             switch (outcome.Kind)
             {
-                case LaunchOutcomeKind.Success:
+                case LaunchOutcomeKind.Launched:
                     GameStarted?.Invoke(this, EventArgs.Empty);
                     // Without a process id nothing watches the game, so GameExited is never raised
                     // for this launch.
@@ -482,7 +482,7 @@ public partial class MainViewModel : ObservableObject
                     }
                     break;
                 case LaunchOutcomeKind.Blocked:
-                    if (outcome.GateDecision == GateDecision.RequireTesterKey)
+                    if (outcome.GateDecision == GateDecision.RequireKey)
                     {
                         TesterKeyRequested?.Invoke(this, EventArgs.Empty);
                     }
@@ -533,13 +533,13 @@ public partial class MainViewModel : ObservableObject
             {
                 using (session)
                 {
-                    exitCode = await session.WaitForExitAsync();
+                    exitCode = await session.WaitForExitAsync(CancellationToken.None);
                 }
             }
             else
             {
                 // No owned Process handle — poll liveness instead.
-                await _processProbe.WaitForExitAsync(processId);
+                await _processProbe.WaitForExitAsync(processId, CancellationToken.None);
             }
 
             GameExited?.Invoke(this, EventArgs.Empty);
@@ -577,9 +577,8 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Surfaces the result of a silent background self-update. Success, restart and
-    /// up-to-date outcomes stay silent; a package-managed install shows its message without
-    /// the update button, and every other outcome shows its message with the button.
+    /// Surfaces the result of a silent background self-update. Installer-started and
+    /// up-to-date outcomes stay silent; every other outcome shows its message with the button.
     /// </summary>
     /// <param name="outcome">The background self-update outcome, or <c>null</c> for none.</param>
     public void ApplyLauncherUpdateOutcome(SelfUpdateOutcome? outcome)
@@ -589,14 +588,9 @@ public partial class MainViewModel : ObservableObject
 
         switch (outcome.Kind)
         {
-            case SelfUpdateOutcomeKind.Success:
-            case SelfUpdateOutcomeKind.RestartRequired:
+            case SelfUpdateOutcomeKind.InstallerStarted:
             case SelfUpdateOutcomeKind.UpToDate:
                 return;
-            case SelfUpdateOutcomeKind.PackageManaged:
-                LauncherNotice = outcome.Message;
-                CanUpdateLauncher = false;
-                break;
             default:
                 LauncherNotice = outcome.Message;
                 CanUpdateLauncher = true;
@@ -605,7 +599,7 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Explicit launcher-update button. A manual click confirms the update (confirm=true).
+    /// Explicit launcher-update button. A manual click is user-initiated (userInitiated=true).
     /// </summary>
     [RelayCommand]
     private async Task UpdateLauncherAsync()
@@ -646,28 +640,24 @@ public partial class MainViewModel : ObservableObject
         {
             // CancellationToken.None: the Cancel command can't stop a launcher update.
             var outcome = await _selfUpdate.UpdateIfAvailableAsync(
-                confirm: true,
+                userInitiated: true,
                 progress,
                 CancellationToken.None,
                 // Show the specific version from the moment it's known — before the download,
                 // not only once the staging outcome lands.
-                onUpdateAvailable: release => Dispatcher.UIThread.Post(() =>
+                onUpdateFound: release => Dispatcher.UIThread.Post(() =>
                     LauncherNotice = $"Updating launcher to {release.Version}…"));
             _logger.Info($"Launcher self-update (requested): {outcome.Kind} - {outcome.Message}");
 
             switch (outcome.Kind)
             {
-                case SelfUpdateOutcomeKind.RestartRequired:
+                case SelfUpdateOutcomeKind.InstallerStarted:
                     LauncherNotice = "Installing the update. The launcher will reopen…";
                     // IsBusy is left set, so every action stays disabled until the process exits.
                     exiting = true;
                     // Gives the UI 800 ms to show the notice before AppShutdown.Request(0).
                     await Task.Delay(800);
                     AppShutdown.Request(0);
-                    break;
-                case SelfUpdateOutcomeKind.Success:
-                case SelfUpdateOutcomeKind.PackageManaged:
-                    LauncherNotice = outcome.Message;
                     break;
                 default:
                     LauncherNotice = outcome.Message;
@@ -689,8 +679,8 @@ public partial class MainViewModel : ObservableObject
                 ProgressValue = 0;
                 ProgressDetail = string.Empty;
                 // Same enable rule as ApplyOutcome; no refresh runs after a launcher update.
-                IsActionEnabled = _action != LauncherAction.Checking &&
-                                  _action != LauncherAction.Unavailable;
+                IsActionEnabled = _action != LauncherAction.Busy &&
+                                  _action != LauncherAction.Error;
             }
         }
     }
@@ -740,7 +730,7 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var outcome = await _orchestrator.VerifyAsync(progress);
+            var outcome = await _orchestrator.VerifyAsync(progress, CancellationToken.None);
             StatusText = outcome.IsHealthy
                 ? "All files verified."
                 : $"{outcome.Missing.Count} missing, {outcome.Modified.Count} modified. Press REPAIR to fix.";
@@ -772,11 +762,11 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var outcome = await _orchestrator.UninstallAsync(deleteSaves);
+            var outcome = await _orchestrator.UninstallAsync(deleteSaves, CancellationToken.None);
             StatusText = outcome.Message;
 
             // Deleting saves also removes the stored player preferences.
-            if (deleteSaves && outcome.Kind == UninstallOutcomeKind.Success)
+            if (deleteSaves && outcome.Kind == UninstallOutcomeKind.Completed)
             {
                 // Only after a successful uninstall that also deleted saves.
                 _playerData.TryDeletePreferences();
@@ -797,10 +787,10 @@ public partial class MainViewModel : ObservableObject
     private void OnProgress(ProgressReport report)
     {
         // A zero or negative total leaves the bar untouched, which also avoids dividing by zero.
-        if (report.Total > 0)
+        if (report.BytesTotal > 0)
         {
             // Clamped so the bar never snaps backwards.
-            var percent = report.Completed * 100.0 / report.Total;
+            var percent = report.BytesDone * 100.0 / report.BytesTotal;
             ProgressValue = Math.Clamp(Math.Max(percent, ProgressValue), 0, 100);
         }
 
@@ -810,8 +800,8 @@ public partial class MainViewModel : ObservableObject
     private static string FormatDetail(ProgressReport report)
     {
         var parts = new List<string>();
-        if (report.Total > 0)
-            parts.Add($"{FormatBytes(report.Completed)} / {FormatBytes(report.Total)}");
+        if (report.BytesTotal > 0)
+            parts.Add($"{FormatBytes(report.BytesDone)} / {FormatBytes(report.BytesTotal)}");
         if (report.BytesPerSecond > 0)
             parts.Add($"{FormatBytes((long)report.BytesPerSecond)}/s");
         if (report.Eta is { } eta && eta > TimeSpan.Zero)

@@ -264,7 +264,7 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanCheckLauncherUpdate))]
     private async Task CheckLauncherUpdateAsync()
     {
-        // Explicit from this manual button, so forcing is fine.
+        // Explicit from this manual button, so the check is user-initiated.
         IsCheckingLauncherUpdate = true;
         LauncherUpdateProgress = 0;
         LauncherUpdateStatus = "Checking for a launcher update…";
@@ -280,9 +280,10 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             SelfUpdateOutcome outcome = await _selfUpdate.UpdateIfAvailableAsync(
-                force: true,
+                userInitiated: true,
                 progress: overallProgress,
-                onUpdateApplying: release => Dispatcher.UIThread.Post(() =>
+                cancellationToken: CancellationToken.None,
+                onUpdateFound: release => Dispatcher.UIThread.Post(() =>
                 {
                     // This callback may arrive off the UI thread, hence the Post.
                     LauncherUpdateStatus = $"Updating launcher to {release.Version}…";
@@ -497,7 +498,7 @@ public partial class SettingsViewModel : ObservableObject
 
                 string candidate = Path.Combine(absolute, segment);
                 var info = new DirectoryInfo(candidate);
-                FileSystemInfo? target = info.ResolveLinkTarget(returnFinalTarget: true);
+                FileSystemInfo? target = info.Exists ? info.ResolveLinkTarget(returnFinalTarget: true) : null;
                 // A resolved link replaces the prefix, so later segments are appended to the real
                 // location rather than the link.
                 absolute = target?.FullName ?? candidate;
