@@ -70,7 +70,10 @@ def zip_app(app_dir, zip_path, version=None, filler_bytes=0):
             extra = [("Contents/Resources/version.txt", (version + "\n").encode())]
             if filler_bytes:
                 # Stands for the game's data, so downloads and verification have some weight.
-                extra.append(("Contents/Resources/Data/level0.bin", random.Random(version).randbytes(filler_bytes)))
+                # Made in 16 MB pieces: randbytes takes at most 256 MB at once.
+                rng = random.Random(version)
+                filler = b"".join(rng.randbytes(min(1 << 24, filler_bytes - i)) for i in range(0, filler_bytes, 1 << 24))
+                extra.append(("Contents/Resources/Data/level0.bin", filler))
             for rel, data in extra:
                 info = zipfile.ZipInfo(f"{top}/{rel}", datetime.now().timetuple()[:6])
                 info.external_attr = (stat.S_IFREG | 0o644) << 16
@@ -163,8 +166,19 @@ class Handler(BaseHTTPRequestHandler):
         return header[7:].strip() if header[:7].lower() == "bearer " else None
 
     def read_json(self):
-        length = int(self.headers.get("Content-Length") or 0)
-        raw = self.rfile.read(length) if length else b""
+        if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
+            # .NET's JsonContent sends its body in chunks, without a Content-Length.
+            raw = b""
+            while True:
+                size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+                if size == 0:
+                    self.rfile.readline()
+                    break
+                raw += self.rfile.read(size)
+                self.rfile.readline()
+        else:
+            length = int(self.headers.get("Content-Length") or 0)
+            raw = self.rfile.read(length) if length else b""
         try:
             body = json.loads(raw) if raw else {}
         except ValueError:
