@@ -22,8 +22,6 @@ public sealed class FileLogger
 
     public string LogPath { get; }
 
-    public void Debug(string message) => Write(LogLevel.Debug, message, null);
-
     public void Info(string message) => Write(LogLevel.Info, message, null);
 
     public void Warn(string message) => Write(LogLevel.Warn, message, null);
