@@ -21,6 +21,7 @@ import plistlib
 import random
 import re
 import secrets
+import shutil
 import stat
 import sys
 import tempfile
@@ -43,7 +44,9 @@ DENIAL_MESSAGES = {
 
 def zip_app(app_dir, zip_path, version=None, filler_bytes=0):
     """Zips a .app folder as '<name>.app/...', keeping unix modes (executables under Contents/MacOS get 0755).
-    With a version, Info.plist's version keys and Contents/Resources/version.txt carry it."""
+    With a version, Info.plist's version keys and Contents/Resources/version.txt carry it, and Contents/MacOS/
+    game-process, a copy of the system's sleep, is added for the executable to exec: a real game's process image
+    lies inside its bundle, and so the launcher sees the stand-in running."""
     top = os.path.basename(os.path.normpath(app_dir))
     with zipfile.ZipFile(zip_path, "w", zipfile.ZIP_DEFLATED) as archive:
         for root, dirs, files in os.walk(app_dir):
@@ -67,7 +70,8 @@ def zip_app(app_dir, zip_path, version=None, filler_bytes=0):
                     data = plistlib.dumps(plist)
                 archive.writestr(info, data)
         if version:
-            extra = [("Contents/Resources/version.txt", (version + "\n").encode())]
+            with open(shutil.which("sleep"), "rb") as f:
+                extra = [("Contents/Resources/version.txt", (version + "\n").encode()), ("Contents/MacOS/game-process", f.read())]
             if filler_bytes:
                 # Stands for the game's data, so downloads and verification have some weight.
                 # Made in 16 MB pieces: randbytes takes at most 256 MB at once.
@@ -76,7 +80,7 @@ def zip_app(app_dir, zip_path, version=None, filler_bytes=0):
                 extra.append(("Contents/Resources/Data/level0.bin", filler))
             for rel, data in extra:
                 info = zipfile.ZipInfo(f"{top}/{rel}", datetime.now().timetuple()[:6])
-                info.external_attr = (stat.S_IFREG | 0o644) << 16
+                info.external_attr = (stat.S_IFREG | (0o755 if rel.startswith("Contents/MacOS/") else 0o644)) << 16
                 archive.writestr(info, data, zipfile.ZIP_STORED if rel.endswith(".bin") else zipfile.ZIP_DEFLATED)
 
 
