@@ -72,10 +72,12 @@ public class InstallSwapperTests
     [InlineData("AfterPromoteStagingMove", false, SwapOutcome.Completed)]
     [InlineData("AfterCleanupCompleted", false, SwapOutcome.Completed)]
     [InlineData("AfterRetireCurrentMove", true, SwapOutcome.RolledBack)]
-    public async Task RecoveryFinishesAnInterruptedSwap(string crashAt, bool stagingLost, SwapOutcome expected)
+    [InlineData("AfterRetireCurrentJournal", false, SwapOutcome.Completed, true)]
+    public async Task RecoveryFinishesAnInterruptedSwap(string crashAt, bool stagingLost, SwapOutcome expected, bool earlierBackupLeft = false)
     {
         using var temp = new TempDir();
         var root = await SetUpAsync(temp);
+        if (earlierBackupLeft) await BuildAsync(temp.Combine(".backup"), "0.9.0", ("game.exe", "older"));
         var step = Enum.Parse<SwapStep>(crashAt);
 
         await Assert.ThrowsAsync<IOException>(() => Swapper(temp, hook: s => { if (s == step) throw new IOException("crash"); })

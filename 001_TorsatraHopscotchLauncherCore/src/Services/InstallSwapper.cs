@@ -173,10 +173,11 @@ public sealed class InstallSwapper : IInstallSwapper
 
         // These checks run in order, and the first match wins. The on-disk snapshot was taken
         // above, before the process probe.
-        if (hasCurrent && hasBackup)
+        if (hasCurrent && hasBackup && !hasStaging)
         {
             // current was promoted, the old build is parked in .backup, and only
-            // metadata or cleanup was left to do.
+            // metadata or cleanup was left to do. With staging still there, current was never
+            // retired and the .backup is one an earlier swap's cleanup left behind.
             return await RunForwardAsync(journal, paths, SwapPhase.CommitMetadata, progress).ConfigureAwait(false);
         }
 
@@ -242,6 +243,9 @@ public sealed class InstallSwapper : IInstallSwapper
         {
             await WriteJournalAsync(journal, SwapPhase.RetireCurrent, paths).ConfigureAwait(false);
             _options.StepHook?.Invoke(SwapStep.AfterRetireCurrentJournal);
+            // current still stands, so a .backup here is an earlier swap's that its cleanup could not
+            // delete; it would block the rename below.
+            DeleteTreeSafely(paths.Backup);
             if (!await TryMoveDirectoryAsync(paths.Current, paths.Backup).ConfigureAwait(false))
             {
                 return SwapOutcome.RestartRequired;
