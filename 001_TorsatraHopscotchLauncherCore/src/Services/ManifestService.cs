@@ -84,8 +84,8 @@ public sealed class ManifestService : IManifestService
         var missing = new ConcurrentBag<string>();
         var modified = new ConcurrentBag<string>();
 
-        // Missing files add no bytes, so completedBytes stays below totalBytes whenever anything
-        // is missing.
+        // A missing file's bytes count as checked, like a modified file's, so completedBytes reaches
+        // totalBytes once every entry has been looked at.
         long totalBytes = manifest.Files.Sum(f => f.Size);
         long completedBytes = 0;
         var reportGate = new object();
@@ -133,6 +133,7 @@ public sealed class ManifestService : IManifestService
             if (!File.Exists(absolutePath))
             {
                 missing.Add(entry.Path);
+                Interlocked.Add(ref completedBytes, entry.Size);
                 ReportProgress();
                 return;
             }
