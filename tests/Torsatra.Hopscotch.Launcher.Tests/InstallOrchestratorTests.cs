@@ -4,6 +4,9 @@ using System.Security.Cryptography;
 using Torsatra.Hopscotch.Launcher.Core.Abstractions;
 using Torsatra.Hopscotch.Launcher.Core.Models;
 using Torsatra.Hopscotch.Launcher.Core.Services;
+using Torsatra.Hopscotch.Launcher.Mac.Platform.Game;
+using Torsatra.Hopscotch.Launcher.Mac.Platform.Processes;
+using Torsatra.Hopscotch.Launcher.Mac.ViewModels;
 
 namespace Torsatra.Hopscotch.Launcher.Tests;
 
@@ -16,6 +19,7 @@ public sealed class InstallOrchestratorTests
         public readonly TestHandler Http;
         public readonly TesterKeyStore Keys;
         public readonly InstallOrchestrator Orch;
+        public readonly MissionAccountService Mission;
         public byte[] Zip = [];
         public string Version = "", Status = "{}";
         public string? Sha;
@@ -38,7 +42,7 @@ public sealed class InstallOrchestratorTests
             var config = new LauncherConfig { MissionUrl = "http://mission.test", LaunchArguments = "-windowed" };
             var manifests = new ManifestService();
             var gate = new PlaytestGate(new PlaytestApiClient(http, log), new AccessCache(store, Dir.Combine("access.json")), Keys, new TestClock(DateTimeOffset.UtcNow), log);
-            var mission = new MissionAccountService(new MissionApiClient(http, config, log),
+            var mission = Mission = new MissionAccountService(new MissionApiClient(http, config, log),
                 new MissionSessionStore(log, new TestProtector(), Dir.Combine("session.bin"), Dir.Combine("device")), Keys, config, log);
             var swapper = new InstallSwapper(new PhysicalFileSystem(), this, manifests, store, log,
                 new SwapOptions { StepHook = step => { if (step == CrashAt) throw new IOException("crash"); } });
@@ -217,6 +221,22 @@ public sealed class InstallOrchestratorTests
         Assert.Empty(r.Shortcuts);
         Assert.Equal(!deleteSaves, Directory.Exists(r.Saves));
         Assert.Equal(LauncherAction.Install, (await r.Evaluate()).Action);
+    }
+
+    [Fact]
+    public async Task Uninstall_refused_while_the_game_runs_stays_on_the_main_window_as_an_error()
+    {
+        using var r = new Rig();
+        await r.Install();
+        r.Running = true;
+        var log = r.Dir.Logger();
+        var game = new MacGameLauncher(log, new ProcessRunner(), new InstallStateStore(), Path.Combine(r.Root, ".hopscotch", "state.json"));
+        var main = new MainViewModel(r.Orch, new LauncherConfig(), r.Keys, r.Mission, null!, game, r, new MacPlayerData(log), log);
+
+        await main.UninstallAsync(deleteSaves: false);
+
+        Assert.Equal(("Close the game before uninstalling it, then try again.", true), (main.StatusText, main.IsStatusError));
+        Assert.True(File.Exists(r.Exe));
     }
 
     [Theory]

@@ -509,6 +509,7 @@ public partial class MainViewModel : ObservableObject
         {
             _logger.Error("Launch failed", ex);
             StatusText = "Couldn't start the game: " + ex.Message;
+            IsStatusError = true;
         }
         finally
         {
@@ -759,11 +760,15 @@ public partial class MainViewModel : ObservableObject
     {
         IsBusy = true;
         IsActionEnabled = false;
+        var keepStatus = false;
 
         try
         {
             var outcome = await _orchestrator.UninstallAsync(deleteSaves, CancellationToken.None);
             StatusText = outcome.Message;
+            IsStatusError = outcome.Kind != UninstallOutcomeKind.Completed;
+            // A refusal keeps its message on screen through the refresh.
+            keepStatus = IsStatusError;
 
             // Deleting saves also removes the stored player preferences.
             if (deleteSaves && outcome.Kind == UninstallOutcomeKind.Completed)
@@ -776,11 +781,13 @@ public partial class MainViewModel : ObservableObject
         {
             _logger.Error("Uninstall failed", ex);
             StatusText = "Uninstall failed: " + ex.Message;
+            IsStatusError = true;
+            keepStatus = true;
         }
         finally
         {
             IsBusy = false;
-            await RefreshAsync(preserveStatus: false);
+            await RefreshAsync(preserveStatus: keepStatus);
         }
     }
 
