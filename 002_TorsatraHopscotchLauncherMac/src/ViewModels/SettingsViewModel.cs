@@ -438,9 +438,9 @@ public partial class SettingsViewModel : ObservableObject
         foreach (string system in SystemFolders)
         {
             // Appending "/" makes this match whole segments, so "/usrdata" isn't caught by "/usr".
-            // The comparison is case-sensitive.
-            if (string.Equals(trimmed, system, StringComparison.Ordinal)
-                || trimmed.StartsWith(system + "/", StringComparison.Ordinal))
+            // The comparison ignores case, as macOS's default disk does.
+            if (string.Equals(trimmed, system, StringComparison.OrdinalIgnoreCase)
+                || trimmed.StartsWith(system + "/", StringComparison.OrdinalIgnoreCase))
             {
                 return "Install location can't be inside a system folder — the launcher can't write there without an administrator password.";
             }
