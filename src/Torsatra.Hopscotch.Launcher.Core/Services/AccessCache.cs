@@ -19,7 +19,7 @@ public sealed class AccessCache
     public const int GracePeriodHours = 72;
 
     /// <summary>Grace window during which a cached authorization still permits launch (72 hours).</summary>
-    public static readonly TimeSpan GracePeriod = TimeSpan.FromHours(72);
+    public static readonly TimeSpan GracePeriod = TimeSpan.FromHours(GracePeriodHours);
 
     private readonly InstallStateStore _store;
     private readonly string _path;

@@ -35,7 +35,7 @@ public sealed class ReleaseSourceException(string message) : Exception(message)
 public sealed class BuildApiReleaseSource : IReleaseSource
 {
     /// <summary>The fixed Windows x64 platform identifier.</summary>
-    public const string Platform = "win64";
+    public const string Platform = LauncherPlatforms.Windows;
 
     /// <summary>
     /// The trailing slash keeps "v1" in resolved URIs. Without it, the relative "build?..." would

@@ -69,7 +69,7 @@ namespace Torsatra.Hopscotch.Launcher.Mac.Composition
                 sp.GetRequiredService<HttpClient>(),
                 sp.GetRequiredService<TesterKeyStore>(),
                 sp.GetRequiredService<FileLogger>(),
-                platform: "applsisgay"));
+                platform: LauncherPlatforms.MacOS));
             services.AddSingleton<IDownloadService, BuildDownloadService>();
             services.AddSingleton<ManifestService>();
             // Forwarded so the interface and the concrete type are one instance. The orchestrator
@@ -98,7 +98,7 @@ namespace Torsatra.Hopscotch.Launcher.Mac.Composition
                 logger: sp.GetRequiredService<FileLogger>(),
                 processRunner: sp.GetRequiredService<IProcessRunner>(),
                 stateStore: sp.GetRequiredService<InstallStateStore>(),
-                statePath: Path.Combine(ResolveInstallRoot(sp), ".hopscotch", "state.json")));
+                statePath: Path.Combine(ResolveInstallRoot(sp), InstallSwapper.MetadataDirectoryName, InstallSwapper.StateFileName)));
             // Same forwarding as the manifest service: IGameLauncher and MacGameLauncher are one
             // instance.
             services.AddSingleton<IGameLauncher>(sp => sp.GetRequiredService<MacGameLauncher>());
@@ -115,7 +115,7 @@ namespace Torsatra.Hopscotch.Launcher.Mac.Composition
                 var probe = sp.GetRequiredService<IProcessProbe>();
                 // The game directory is computed once here, but isGameRunning probes it each time
                 // it is called.
-                string gameDirectory = Path.Combine(ResolveInstallRoot(sp), "current");
+                string gameDirectory = Path.Combine(ResolveInstallRoot(sp), InstallSwapper.CurrentDirectoryName);
                 return new SelfUpdateService(
                     sp.GetRequiredService<HttpClient>(),
                     sp.GetRequiredService<TesterKeyStore>(),
