@@ -153,7 +153,7 @@ public class App : Application
                 false,
                 downloadProgress,
                 // Startup never holds a cancellation token.
-                System.Threading.CancellationToken.None,
+                CancellationToken.None,
                 release => Dispatcher.UIThread.Post(() =>
                     splash.SetStatus($"Updating launcher to {release.Version}…")));
             logger.Info($"Launcher self-update at startup: {outcome.Kind} - {outcome.Message}");

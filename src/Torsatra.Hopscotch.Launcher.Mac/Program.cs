@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
+using Torsatra.Hopscotch.Launcher.Mac.Platform;
 using Torsatra.Hopscotch.Launcher.Mac.Platform.Processes;
 using Torsatra.Hopscotch.Launcher.Mac.Platform.Startup;
 
@@ -18,7 +18,7 @@ internal static class Program
         // flag must match exactly, case included.
         if (args.Contains("--torsatra-print-version", StringComparer.Ordinal))
         {
-            Console.WriteLine($"{"NorreNor"} {Torsatra.Hopscotch.Launcher.Mac.Platform.MacLauncherInfo.Version} {RuntimeInformation.ProcessArchitecture} {RuntimeEnvironment.GetRuntimeDirectory()}");
+            Console.WriteLine($"NorreNor {MacLauncherInfo.Version} {RuntimeInformation.ProcessArchitecture} {RuntimeEnvironment.GetRuntimeDirectory()}");
             return 0;
         }
 

@@ -47,7 +47,7 @@ public sealed class BuildApiReleaseSource : IReleaseSource
     /// Case-insensitive binding lets BuildInfo properties match the server's JSON regardless of
     /// casing.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
+    private static readonly JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = true,
     };
@@ -141,7 +141,7 @@ public sealed class BuildApiReleaseSource : IReleaseSource
                 build = await JsonSerializer.DeserializeAsync<BuildInfo>(stream, JsonOptions, cancellationToken)
                     .ConfigureAwait(false);
             }
-            catch (System.Text.Json.JsonException json)
+            catch (JsonException json)
             {
                 throw new HttpRequestException(
                     "Build API returned malformed JSON: " + json.Message, json);
@@ -168,7 +168,7 @@ public sealed class BuildApiReleaseSource : IReleaseSource
                 denialBody = await JsonSerializer.DeserializeAsync<BuildDenialDto>(stream, JsonOptions, cancellationToken)
                     .ConfigureAwait(false);
             }
-            catch (System.Text.Json.JsonException json)
+            catch (JsonException json)
             {
                 throw new HttpRequestException(
                     "Build API returned a malformed denial body: " + json.Message, json);

@@ -44,7 +44,7 @@ public sealed class InstallSwapper : IInstallSwapper
     public const string ManifestFileName = "manifest.json";
 
     /// <summary>Build manifest path relative to a build tree root.</summary>
-    public static readonly string ManifestRelativePath = System.IO.Path.Combine(MetadataDirectoryName, ManifestFileName);
+    public static readonly string ManifestRelativePath = Path.Combine(MetadataDirectoryName, ManifestFileName);
 
     private static readonly IProgress<ProgressReport> NullProgress = new Progress<ProgressReport>();
 
@@ -97,7 +97,7 @@ public sealed class InstallSwapper : IInstallSwapper
         // The staged build is checked against the manifest it carries itself, under
         // .hopscotch/manifest.json inside staging.
         FileManifest? stagedManifest = await _manifestService
-            .LoadAsync(System.IO.Path.Combine(paths.Staging, ManifestRelativePath), cancellationToken)
+            .LoadAsync(Path.Combine(paths.Staging, ManifestRelativePath), cancellationToken)
             .ConfigureAwait(false);
         if (stagedManifest is null)
         {
@@ -297,7 +297,7 @@ public sealed class InstallSwapper : IInstallSwapper
     private async Task<string?> CommitStateAsync(SwapJournal journal, SwapPaths paths)
     {
         FileManifest? manifest = await _manifestService
-            .LoadAsync(System.IO.Path.Combine(paths.Current, ManifestRelativePath), CancellationToken.None)
+            .LoadAsync(Path.Combine(paths.Current, ManifestRelativePath), CancellationToken.None)
             .ConfigureAwait(false);
 
         // The existing state is read and updated in place, so fields not assigned below keep their
@@ -351,7 +351,7 @@ public sealed class InstallSwapper : IInstallSwapper
                 // rather than followed. Moving into .trash first means a crash mid-delete
                 // cannot leave a half-deleted tree at a name the swap relies on; the
                 // trash is swept again at the start of the next swap.
-                string trashed = System.IO.Path.Combine(paths.Trash, journal.SwapId.ToString("N"));
+                string trashed = Path.Combine(paths.Trash, journal.SwapId.ToString("N"));
                 // The trash entry is named by the swap id in "N" format, which is 32 hex digits
                 // with no hyphens. This keeps concurrent leftovers from separate swaps from
                 // colliding.
@@ -616,17 +616,17 @@ public sealed class InstallSwapper : IInstallSwapper
         }
 
         // A relative root is resolved against the process working directory.
-        string installRoot = System.IO.Path.GetFullPath(journal.InstallRoot);
-        string metadata = System.IO.Path.Combine(installRoot, MetadataDirectoryName);
+        string installRoot = Path.GetFullPath(journal.InstallRoot);
+        string metadata = Path.Combine(installRoot, MetadataDirectoryName);
         var paths = new SwapPaths(
             InstallRoot: installRoot,
             Current: Resolve(journal.CurrentPath, installRoot, CurrentDirectoryName),
             Staging: Resolve(journal.StagingPath, installRoot, StagingDirectoryName),
             Backup: Resolve(journal.BackupPath, installRoot, BackupDirectoryName),
-            Trash: System.IO.Path.Combine(installRoot, TrashDirectoryName),
+            Trash: Path.Combine(installRoot, TrashDirectoryName),
             Metadata: metadata,
-            JournalPath: System.IO.Path.Combine(metadata, JournalFileName),
-            StatePath: System.IO.Path.Combine(metadata, StateFileName));
+            JournalPath: Path.Combine(metadata, JournalFileName),
+            StatePath: Path.Combine(metadata, StateFileName));
 
         // A CrossVolumeSwapException thrown here escapes from both SwapAsync and RecoverAsync
         // before any other check.
@@ -644,7 +644,7 @@ public sealed class InstallSwapper : IInstallSwapper
     /// For example, "old" under root R becomes R/old.
     /// </summary>
     private static string Resolve(string? configured, string root, string defaultName)
-        => string.IsNullOrWhiteSpace(configured) ? System.IO.Path.Combine(root, defaultName) : System.IO.Path.GetFullPath(configured, root);
+        => string.IsNullOrWhiteSpace(configured) ? Path.Combine(root, defaultName) : Path.GetFullPath(configured, root);
 
     /// <summary>
     /// All stage directories must share the install root's volume: a cross-volume
