@@ -12,7 +12,6 @@ using Torsatra.Hopscotch.Launcher.Mac.Views;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Threading.Tasks;
-using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 
 namespace Torsatra.Hopscotch.Launcher.Mac;

@@ -1,7 +1,6 @@
 namespace Torsatra.Hopscotch.Launcher.Core.Abstractions;
 
 using Models;
-using System.IO.Compression;
 
 /// <summary>
 /// Extracts a release zip into a destination directory, reporting file-level progress and

@@ -1,7 +1,5 @@
 namespace Torsatra.Hopscotch.Launcher.Core.Logging;
 
-using Torsatra.Hopscotch.Launcher.Core.Models;
-
 /// <summary>Severity of a launcher log entry.</summary>
 public enum LogLevel
 {

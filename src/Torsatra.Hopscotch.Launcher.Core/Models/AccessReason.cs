@@ -1,6 +1,5 @@
 namespace Torsatra.Hopscotch.Launcher.Core.Models;
 
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 /// <summary>Why access to the playtest was granted or refused.</summary>

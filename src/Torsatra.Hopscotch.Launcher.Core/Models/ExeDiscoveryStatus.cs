@@ -1,7 +1,5 @@
 namespace Torsatra.Hopscotch.Launcher.Core.Models;
 
-using System.Text.Json;
-
 /// <summary>Outcome of trying to locate the game executable inside the install directory.</summary>
 public enum ExeDiscoveryStatus
 {

@@ -1,8 +1,5 @@
 namespace Torsatra.Hopscotch.Launcher.Core.Models;
 
-using System.Threading.Channels;
-using Torsatra.Hopscotch.Launcher.Core.Logging;
-
 /// <summary>Terminal result of <see cref="Abstractions.IInstallSwapper.SwapAsync"/> / <see cref="Abstractions.IInstallSwapper.RecoverAsync"/>.</summary>
 public enum SwapOutcome
 {
