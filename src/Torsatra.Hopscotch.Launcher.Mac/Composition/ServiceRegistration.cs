@@ -22,7 +22,7 @@ using Torsatra.Hopscotch.Launcher.Mac.Views;
 namespace Torsatra.Hopscotch.Launcher.Mac.Composition
 {
     /// <summary>
-    /// Wires shared <c>launcher-client-core</c> services together with the macOS
+    /// Wires shared <c>Torsatra.Hopscotch.Launcher.Core</c> services together with the macOS
     /// platform implementations.
     ///
     /// The shared core never references concrete per-platform types; the launcher
